@@ -862,18 +862,18 @@ namespace BinToComtrade
 				MessStr += "\n   Cf.Trans.U...........: " + Bin.Rg.CfTransU.ToString();
 				MessStr += "\n   Max Scale Aa.........: " + wrreal(Bin.Rg.MaxFloatAi[0], false, 4);
 				MessStr += "\n   Min Scale Aa.........: " + wrreal(Bin.Rg.MinFloatAi[0], false, 4);
-				MessStr += "\n   Max Scale Ab.........: " + wrreal(Bin.Rg.MaxFloatAi[1], false, 4);
-				MessStr += "\n   Min Scale Ab.........: " + wrreal(Bin.Rg.MinFloatAi[1], false, 4);
-				MessStr += "\n   Max Scale Ac.........: " + wrreal(Bin.Rg.MaxFloatAi[2], false, 4);
-				MessStr += "\n   Min Scale Ac.........: " + wrreal(Bin.Rg.MinFloatAi[2], false, 4);
-				MessStr += "\n   Max Scale An.........: " + wrreal(Bin.Rg.MaxFloatAi[3], false, 4);
-				MessStr += "\n   Min Scale An.........: " + wrreal(Bin.Rg.MinFloatAi[3], false, 4);
-				MessStr += "\n   Max Scale Ua.........: " + wrreal(Bin.Rg.MaxFloatAi[4], false, 4);
-				MessStr += "\n   Min Scale Ua.........: " + wrreal(Bin.Rg.MinFloatAi[4], false, 4);
-				MessStr += "\n   Max Scale Ub.........: " + wrreal(Bin.Rg.MaxFloatAi[5], false, 4);
-				MessStr += "\n   Min Scale Ub.........: " + wrreal(Bin.Rg.MinFloatAi[5], false, 4);
-				MessStr += "\n   Max Scale Uc.........: " + wrreal(Bin.Rg.MaxFloatAi[6], false, 4);
-				MessStr += "\n   Min Scale Uc.........: " + wrreal(Bin.Rg.MinFloatAi[6], false, 4);
+				MessStr += "\n   Max Scale Ab.........: " + wrreal(Bin.Rg.MaxFloatAi[2], false, 4);
+				MessStr += "\n   Min Scale Ab.........: " + wrreal(Bin.Rg.MinFloatAi[2], false, 4);
+				MessStr += "\n   Max Scale Ac.........: " + wrreal(Bin.Rg.MaxFloatAi[4], false, 4);
+				MessStr += "\n   Min Scale Ac.........: " + wrreal(Bin.Rg.MinFloatAi[4], false, 4);
+				MessStr += "\n   Max Scale An.........: " + wrreal(Bin.Rg.MaxFloatAi[6], false, 4);
+				MessStr += "\n   Min Scale An.........: " + wrreal(Bin.Rg.MinFloatAi[6], false, 4);
+				MessStr += "\n   Max Scale Ua.........: " + wrreal(Bin.Rg.MaxFloatAi[1], false, 4);
+				MessStr += "\n   Min Scale Ua.........: " + wrreal(Bin.Rg.MinFloatAi[1], false, 4);
+				MessStr += "\n   Max Scale Ub.........: " + wrreal(Bin.Rg.MaxFloatAi[3], false, 4);
+				MessStr += "\n   Min Scale Ub.........: " + wrreal(Bin.Rg.MinFloatAi[3], false, 4);
+				MessStr += "\n   Max Scale Uc.........: " + wrreal(Bin.Rg.MaxFloatAi[5], false, 4);
+				MessStr += "\n   Min Scale Uc.........: " + wrreal(Bin.Rg.MinFloatAi[5], false, 4);
 				MessStr += "\n   Offset A.............: " + wrreal(Bin.Rg.OffsetFloatA, false, 4);
 				MessStr += "\n   Offset U.............: " + wrreal(Bin.Rg.OffsetFloatU, false, 4);
 				MessStr += "\n   Max ADC Code.........: " + wrhex(Bin.Rg.AdcMax, 4) + " (" + ((Int16)Bin.Rg.AdcMax).ToString() + ")";
@@ -1342,7 +1342,7 @@ namespace BinToComtrade
 				// its tick count. One second adds 10,000,000 ticks and one microsecond adds 10.
 				// Example: StartSec 3 adds 30,000,000.
 				Shrd.Bin.DtTmBin = Shrd.Bin.DtTmBin + ((long)CmTrade.StartSec * 10000000) + ((long)CmTrade.StartMksec * 10);
-				CmTrade.StartMksec = (int)1000000 + CmTrade.StartMksec;
+				CmTrade.StartMksec = ((int)1000000 + CmTrade.StartMksec) % 1000000;
 			}
 			else
 				if (Shrd.Bin.Rg.OscType != (byte)OstTypes.NONE) //Don't rerecord datetime in non-sub data files!//
@@ -1401,11 +1401,11 @@ namespace BinToComtrade
 						// 3.05180E-003.
 						mX = (Math.Abs(Bin.Rg.MaxFloatAi[i]) + Math.Abs(Bin.Rg.MinFloatAi[i])) / (Bin.Rg.AdcMax + Bin.Rg.AdcMin);
 						// The code limits are written as signed 16-bit values, -32768 and 32767.
-						// CfTransA is written as the primary ratio with secondary 1, and S marks
-						// secondary values.
+						// CfTransA (CfTransU for V channels) is written as the primary ratio with
+						// secondary 1, and S marks secondary values.
 						MessStr = cc.ToString() + "," + Bin.Rg.AiName[i] + ",,," + (Bin.Rg.A[i] ? "A" : "V") + "," + wrrealE(mX, 5) +
-							"," + wrrealE(Bin.Rg.OffsetFloatA, 5) + ",0.0," + ((Int16)Bin.Rg.AdcMin).ToString() + "," +
-							((Int16)Bin.Rg.AdcMax).ToString() + "," + Bin.Rg.CfTransA.ToString() + ",1,S\r\n";
+							"," + wrrealE(Bin.Rg.A[i] ? Bin.Rg.OffsetFloatA : Bin.Rg.OffsetFloatU, 5) + ",0.0," + ((Int16)Bin.Rg.AdcMin).ToString() + "," +
+							((Int16)Bin.Rg.AdcMax).ToString() + "," + (Bin.Rg.A[i] ? Bin.Rg.CfTransA : Bin.Rg.CfTransU).ToString() + ",1,S\r\n";
 						CmTrade.FsCfg.Write(MessStr);
 					}
 				}

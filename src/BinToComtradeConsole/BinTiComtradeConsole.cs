@@ -22,6 +22,9 @@ namespace BinToComtradeConsole
 
         private static Int32 Main(String[] args)
         {
+            // Code page 1251 (the .txt description and the .cfg) needs the code-page provider on .NET.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
             /////////////////////////////////////////////////////
             // Get arguments
 
@@ -167,18 +170,18 @@ namespace BinToComtradeConsole
             // changes in the .txt path.
             TxtName = BinName.Replace(".bin", ".txt");
             
-            // Strips any directory prefix up to the last backslash; a bare name has no backslash,
-            // so LastIndexOf gives -1 and nothing is removed. Example: "C:\\rec\\a.bin" becomes
+            // Strips any directory prefix up to the last directory separator; a bare name has none,
+            // so LastIndexOf gives -1 and nothing is removed. Example: "rec/a.bin" becomes
             // "a.bin".
-            BinName = BinName.Remove(0, BinName.LastIndexOf('\\') + 1);
+            BinName = BinName.Remove(0, BinName.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 
             // Output files go to the working folder (ProgramPath), not beside the input; only the
             // .txt description is looked up next to the .bin.
             CfgPathName = BinName.Replace(".bin", ".cfg");
-            CfgPathName = ProgramPath + "\\" +CfgPathName;
+            CfgPathName = ProgramPath + Path.DirectorySeparatorChar +CfgPathName;
 
             DatPathName = BinName.Replace(".bin", ".dat");
-            DatPathName = ProgramPath + "\\" + DatPathName;
+            DatPathName = ProgramPath + Path.DirectorySeparatorChar + DatPathName;
 
             return (true);
         }
