@@ -781,7 +781,7 @@ namespace BinToComtrade
 				Bin.Rg.DoEnCode = pack_bytes_to_word16(data[Bin.BT_DOEN_CODE], Bin.Dt[Bin.BT_DOEN_CODE + 1]);
 				Bin.Rg.CommentLen = pack_bytes_to_word16(data[Bin.BT_COMMENT_LEN], Bin.Dt[Bin.BT_COMMENT_LEN + 1]);
 				Bin.Rg.Comment = "";
-				print_bytes_string(Bin.Dt, Bin.BT_COMMENT, Bin.BT_COMMENT + Bin.Rg.CommentLen, ref Bin.Rg.Comment);
+				print_bytes_string(Bin.Dt, Bin.BT_COMMENT, Math.Min(Bin.BT_COMMENT + Bin.Rg.CommentLen, Bin.BT_END), ref Bin.Rg.Comment);
 				del_commas(ref Bin.Rg.Comment);
 				for (int i = 0; i < Def.CH_CNT_MAX; i++)
 				{
@@ -1203,7 +1203,7 @@ namespace BinToComtrade
 						break;
 					// The reported offset is the start of the unknown record within the file.
 					default:
-						ErrStr = "Record Type Unknown! Jump from Byte #" + (Bin.Rg.OscLenByte - records + Bin.HD_LEN - be).ToString() +
+						ErrStr = "Record Type Unknown! Jump from Byte #" + (Bin.Rg.OscLenByte - records + Bin.HD_LEN).ToString() +
 							". Unknown Record: " + wrhex((uint)wrd, 4); ErrCode = 9; return false;
 				}
 				// records falls by the length of each record read. A value below zero ends the

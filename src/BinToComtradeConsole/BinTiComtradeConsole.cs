@@ -39,8 +39,9 @@ namespace BinToComtradeConsole
                     }
                     else if (s.StartsWith("-i:") || s.StartsWith("-I:"))
                     {
-                        // Only the first -i: argument is used; later ones are ignored.
-                        if (!(Arg.File))
+                        // Only the first -i: argument is used; later ones, and any after an
+                        // unknown argument, are ignored.
+                        if (!(Arg.File || Arg.Info))
                         {
                             Arg.File = true;
                             // Drops the three-character "-i:" prefix, leaving the file name.
@@ -284,10 +285,12 @@ namespace BinToComtradeConsole
                 ///////////////////////////////////////////////
                 if (!Shrd.process_header(Shrd.Bin.Dt, Shrd.Bin.Fs, false, print_m))
                 {
-                    // On these failure paths the .cfg and .dat writers are left open; Main then
-                    // tries to delete those files.
+                    // On these failure paths the .cfg and .dat writers are closed too, so Main
+                    // can delete those files.
                     if (Shrd.Bin.Fs != null)
                         Shrd.Bin.Fs.Close();
+                    Shrd.CmTrade.FsCfg.Close();
+                    Shrd.CmTrade.FsDat.Close();
                     return (false);
                 }
 
@@ -296,6 +299,8 @@ namespace BinToComtradeConsole
                 {
                     if (Shrd.Bin.Fs != null)
                         Shrd.Bin.Fs.Close();
+                    Shrd.CmTrade.FsCfg.Close();
+                    Shrd.CmTrade.FsDat.Close();
                     return (false);
                 }
 
