@@ -605,11 +605,10 @@ namespace BinToComtrade
 
 
             //Enable//
-			int cntt = 0;
 			// The enable counts are reset before being recounted from the masks.
-			En.DoCnt = cntt; 
-			En.DiCnt = cntt;
-			En.AiCnt = cntt;
+			En.DoCnt = 0; 
+			En.DiCnt = 0;
+			En.AiCnt = 0;
 			for (int i = 0; i < Def.CH_CNT_MAX; i++)
 			{
 				En.Ai[i] = bit_set(Shrd.Bin.Rg.AiEnCode, i);
@@ -819,10 +818,9 @@ namespace BinToComtrade
 			}
 
 			//Enable//
-			int cntt = 0;
-			En.DoCnt = cntt; 
-			En.DiCnt = cntt;
-			En.AiCnt = cntt;
+			En.DoCnt = 0; 
+			En.DiCnt = 0;
+			En.AiCnt = 0;
 			// The ADC code limits are forced to 0x7FFF and 0x8000; the scale formula and the
 			// limits written to the configuration file use these values.
 			if (Bin.Rg.AdcMax != Def.CODE_AI_MAX)
@@ -897,8 +895,8 @@ namespace BinToComtrade
 			try
 			{
 				// A month, day or time out of range throws, which is reported as ErrCode 7.
-				Bin.DtTm = new DateTime((int)Bin.Rg.DateYear, (int)Bin.Rg.DateMonth, (int)Bin.Rg.DateDay,
-					(int)Bin.Rg.TimeHour, (int)Bin.Rg.TimeMinute, (int)Bin.Rg.TimeSecond);
+				Bin.DtTm = new DateTime(Bin.Rg.DateYear, Bin.Rg.DateMonth, Bin.Rg.DateDay,
+					Bin.Rg.TimeHour, Bin.Rg.TimeMinute, Bin.Rg.TimeSecond);
 				Bin.DtTmBin = Bin.DtTm.ToBinary();
 			}
 			catch (Exception ex)
@@ -1041,7 +1039,7 @@ namespace BinToComtrade
 			//YEAR//
 			dt = (uint)(statyear & 0xF); if (bit_set(statyear, 4)) dt += 10;
 			if (bit_set(statyear, 5)) dt += 20; if (bit_set(statyear, 6)) dt += 40; if (bit_set(statyear, 7)) dt += 80;
-			Shrd.Irig.Year = (ushort)(2000 + dt);
+			Shrd.Irig.Year = 2000 + dt;
 
 			//DayMontOfYear//
 			if (Shrd.Irig.DayOfYear > 0)
@@ -1058,16 +1056,16 @@ namespace BinToComtrade
 				{
 					ex.GetBaseException();
 					Shrd.Irig.DayOfMonth = 0;
-					Shrd.Irig.Month = (byte)0;
-					Shrd.Irig.DayOfWeek = (byte)0;
+					Shrd.Irig.Month = 0;
+					Shrd.Irig.DayOfWeek = 0;
 					return false;
 				}
 			}
 			else
 			{
 				Shrd.Irig.DayOfMonth = 0;
-				Shrd.Irig.Month = (byte)0;
-				Shrd.Irig.DayOfWeek = (byte)0;
+				Shrd.Irig.Month = 0;
+				Shrd.Irig.DayOfWeek = 0;
 				return false;
 			}
 
@@ -1168,8 +1166,8 @@ namespace BinToComtrade
 						sIrig = cnt;
 						try
 						{
-							Shrd.Irig.DtTm = new DateTime((int)Shrd.Irig.Year, (int)Shrd.Irig.Month, (int)Shrd.Irig.DayOfMonth,
-								(int)Shrd.Irig.Hour, (int)Shrd.Irig.Min, (int)Shrd.Irig.Sec);
+							Shrd.Irig.DtTm = new DateTime((int)Shrd.Irig.Year, Shrd.Irig.Month, Shrd.Irig.DayOfMonth,
+								Shrd.Irig.Hour, Shrd.Irig.Min, Shrd.Irig.Sec);
 							Shrd.Irig.DtTmBin = Shrd.Irig.DtTm.ToBinary();
 						}
 						catch (Exception ex)
@@ -1192,19 +1190,19 @@ namespace BinToComtrade
 					case Bin.REC_ADE: wsl++; be = CmTrade.LEN_AI;
 						//ADE//
 						Bin.Fs.Read(data, 2, be - 2);
-						CmTrade.Rg.Ai[0] = (ushort)pack_bytes_to_word16(data[10], data[11]);
-						CmTrade.Rg.Ai[1] = (ushort)pack_bytes_to_word16(data[12], data[13]);
-						CmTrade.Rg.Ai[2] = (ushort)pack_bytes_to_word16(data[14], data[15]);
-						CmTrade.Rg.Ai[3] = (ushort)pack_bytes_to_word16(data[16], data[17]);
-						CmTrade.Rg.Ai[4] = (ushort)pack_bytes_to_word16(data[18], data[19]);
-						CmTrade.Rg.Ai[5] = (ushort)pack_bytes_to_word16(data[20], data[21]);
-						CmTrade.Rg.Ai[6] = (ushort)pack_bytes_to_word16(data[22], data[23]);
+						CmTrade.Rg.Ai[0] = pack_bytes_to_word16(data[10], data[11]);
+						CmTrade.Rg.Ai[1] = pack_bytes_to_word16(data[12], data[13]);
+						CmTrade.Rg.Ai[2] = pack_bytes_to_word16(data[14], data[15]);
+						CmTrade.Rg.Ai[3] = pack_bytes_to_word16(data[16], data[17]);
+						CmTrade.Rg.Ai[4] = pack_bytes_to_word16(data[18], data[19]);
+						CmTrade.Rg.Ai[5] = pack_bytes_to_word16(data[20], data[21]);
+						CmTrade.Rg.Ai[6] = pack_bytes_to_word16(data[22], data[23]);
 						scL++;
 						break;
 					// The reported offset is the start of the unknown record within the file.
 					default:
 						ErrStr = "Record Type Unknown! Jump from Byte #" + (Bin.Rg.OscLenByte - records + Bin.HD_LEN).ToString() +
-							". Unknown Record: " + wrhex((uint)wrd, 4); ErrCode = 9; return false;
+							". Unknown Record: " + wrhex(wrd, 4); ErrCode = 9; return false;
 				}
 				// records falls by the length of each record read. A value below zero ends the
 				// loop without reading another header.
@@ -1235,7 +1233,7 @@ namespace BinToComtrade
 						{
 							if (En.Ai[i])
 							{
-								unpack_bytes_to_word16((ushort)CmTrade.Rg.Ai[i],
+								unpack_bytes_to_word16(CmTrade.Rg.Ai[i],
 									ref CmTrade.Dt[8 + (cx * 2) + 1], ref CmTrade.Dt[8 + (cx * 2)]);
 								cx++;
 							}
@@ -1260,14 +1258,14 @@ namespace BinToComtrade
 						//DI Write - 1 - Channel//
 						if (cc > 0)
 						{
-							unpack_bytes_to_word16((ushort)(dt & 0x000000000FFFF),
+							unpack_bytes_to_word16((ushort)(dt & 0xFFFF),
 								ref CmTrade.Dt[8 + (cx * 2) + 1], ref CmTrade.Dt[8 + (cx * 2)]);
 							cx++;
 						}
 						//DI Write - 2 - Channel//
 						if (cc > 16)
 						{
-							unpack_bytes_to_word16((ushort)((dt >> 16) & 0x000000000FFFF),
+							unpack_bytes_to_word16((ushort)((dt >> 16) & 0xFFFF),
 								ref CmTrade.Dt[8 + (cx * 2) + 1], ref CmTrade.Dt[8 + (cx * 2)]);
 							cx++;
 						}
@@ -1336,13 +1334,13 @@ namespace BinToComtrade
 			//Time//Detect time stamp
 			if (CmTrade.OscInterval.Before != 0)
 			{
-				CmTrade.StartSec = (int)(uint.MaxValue * (CmTrade.OscInterval.Before)) / 1000000;
-				CmTrade.StartMksec = (int)(uint.MaxValue * (CmTrade.OscInterval.Before)) % 1000000;
+				CmTrade.StartSec = -(int)CmTrade.OscInterval.Before / 1000000;
+				CmTrade.StartMksec = -(int)CmTrade.OscInterval.Before % 1000000;
 				// DtTmBin holds ticks here, because a DateTime built without a kind converts to
 				// its tick count. One second adds 10,000,000 ticks and one microsecond adds 10.
 				// Example: StartSec 3 adds 30,000,000.
 				Shrd.Bin.DtTmBin = Shrd.Bin.DtTmBin + ((long)CmTrade.StartSec * 10000000) + ((long)CmTrade.StartMksec * 10);
-				CmTrade.StartMksec = ((int)1000000 + CmTrade.StartMksec) % 1000000;
+				CmTrade.StartMksec = (1000000 + CmTrade.StartMksec) % 1000000;
 			}
 			else
 				if (Shrd.Bin.Rg.OscType != (byte)OstTypes.NONE) //Don't rerecord datetime in non-sub data files!//
