@@ -109,8 +109,8 @@ namespace BinToComtrade
 				public static uint CfTransA = 1;
 				public static uint CfTransU = 1;
 
-				public static float[] MaxFloatAi = new float[16];
-				public static float[] MinFloatAi = new float[16];
+				public static float[] MaxFloatAi = new float[Def.CH_CNT_MAX];
+				public static float[] MinFloatAi = new float[Def.CH_CNT_MAX];
 				public static float OffsetFloatA = 0;
 				public static float OffsetFloatU = 0;
 				public static ushort AdcMax = 0;
@@ -213,7 +213,7 @@ namespace BinToComtrade
 			{
 				public static uint Sec = 0;
 				public static uint Mksec = 0;
-				public static ushort[] Ai = new ushort[16];
+				public static ushort[] Ai = new ushort[Def.CH_CNT_MAX];
 				public static ushort Di = 0;
 				public static ushort Do = 0;
 			}
@@ -683,7 +683,7 @@ namespace BinToComtrade
 
 			//OSC Start//
 			Bin.Rg.OscStart = pack_bytes_to_word16(data[Bin.BT_OSC_START], Bin.Dt[Bin.BT_OSC_START + 1]);
-			if (Bin.Rg.OscStart != 512)
+			if (Bin.Rg.OscStart != Bin.HD_LEN)
 			{
 				ErrStr = "Header Length Error!";
 				ErrCode = 6;
