@@ -1085,24 +1085,24 @@ namespace BinToComtrade
 		{
 			//Var//
 			bool fsync = true;
-			int be = 0;
+			int recLen = 0;
 			// This is the number of record bytes left in the first segment: the oscillogram length
 			// minus the bytes skipped by the start search. Example: OscLenByte 10000 and
 			// FirstDataAdr 516 leave 9996.
-			int records = (int)(Bin.Rg.OscLenByte - (Bin.FirstDataAdr - Bin.HD_LEN));
-			int bef = 0, afte = 0;
-			int cnt = 0, rfcd = 0;
-			int j = 0;
-			int wsl = 0;
+			int bytesLeft = (int)(Bin.Rg.OscLenByte - (Bin.FirstDataAdr - Bin.HD_LEN));
+			int bef = 0, syncSlice = 0;
+			int cnt = 0, diRecs = 0;
+			int written = 0;
+			int aiRecs = 0;
 			bool accread = false;
 			bool waitforsync = true;
 			bool syncon = false;
 			bool irigSync = false;
-			int scL = 0;
-			int sL = 0, dOs = 0, sIrig = 0;
-			bool dtErr = false;
+			int aiSinceDi = 0;
+			int after = 0, irigRecs = 0, irigSlice = 0;
+			bool irigGps = false;
 
-			float mX;
+			float scale;
 
 			ushort wrd;
 			uint dt;
@@ -1122,7 +1122,7 @@ namespace BinToComtrade
 			// Analog channels read 0x8000 until the first analog record arrives.
 			for (int i = 0; i < Def.CH_CNT_AI; i++) CmTrade.Rg.Ai[i] = 0x00008000;
 			fs.Seek(Bin.FirstDataAdr, SeekOrigin.Begin);
-			while (records > 0)
+			while (bytesLeft > 0)
 			{
 				// A short read ends the loop without setting an error.
 				if (fs.Read(data, 0, 2) != 2) break;
@@ -1131,39 +1131,39 @@ namespace BinToComtrade
 				{
 					// Only a DI record completes a slice and produces an output row. Analog
 					// records only update CmTrade.Rg.Ai, and IRIG records only update the time.
-					case Bin.REC_DI: rfcd++; be = CmTrade.LEN_DI;
+					case Bin.REC_DI: diRecs++; recLen = CmTrade.LEN_DI;
 						//Read Rec
-						Bin.Fs.Read(data, 2, be - 2);
+						Bin.Fs.Read(data, 2, recLen - 2);
 						c_sync(data, fsync, ref waitforsync, ref syncon);
 						CmTrade.Rg.Do = pack_bytes_to_word16(data[8], data[9]);
 						CmTrade.Rg.Di = pack_bytes_to_word16(data[10], data[11]);
 						accread = true;
-						// scL counts analog records since the last DI record. A DI record with no
-						// analog record before it drives scL below zero. That slice is then
+						// aiSinceDi counts analog records since the last DI record. A DI record with no
+						// analog record before it drives aiSinceDi below zero. That slice is then
 						// written with every analog code reset to 0x8000.
-						scL--; if (scL < 0) { scL = 0; for (int i = 0; i < Def.CH_CNT_AI; i++) CmTrade.Rg.Ai[i] = 0x00008000; }
+						aiSinceDi--; if (aiSinceDi < 0) { aiSinceDi = 0; for (int i = 0; i < Def.CH_CNT_AI; i++) CmTrade.Rg.Ai[i] = 0x00008000; }
 						// The start counters come from the first DI record only.
 						if (fsync) { fsync = false; CmTrade.StartSec = (int)CmTrade.Rg.Sec; CmTrade.StartMksec = (int)CmTrade.Rg.Mksec; }
 						cnt++;
-						// At a sync, bef is the number of slices before the sync slice and afte is
+						// At a sync, bef is the number of slices before the sync slice and syncSlice is
 						// the sync slice number.
-						if ((syncon) && (be > 0))
-						{ bef = cnt - 1; afte = cnt; if (verb) if (!print_m("\n...SYNC Detected....: " + wrdec((uint)afte, 32) + "."
-							+ wrdec((uint)(afte * 125), 32) + " us.")) return true; }
-						sL = (cnt - bef);
+						if ((syncon) && (recLen > 0))
+						{ bef = cnt - 1; syncSlice = cnt; if (verb) if (!print_m("\n...SYNC Detected....: " + wrdec((uint)syncSlice, 32) + "."
+							+ wrdec((uint)(syncSlice * 125), 32) + " us.")) return true; }
+						after = (cnt - bef);
 
 						
 						break;
-					case Bin.REC_IRIG: dOs++; be = CmTrade.LEN_IRIG;
+					case Bin.REC_IRIG: irigRecs++; recLen = CmTrade.LEN_IRIG;
 						// The IRIG fields are status/year at bytes 8..9, day/hour at 10..11 and
 						// min/sec at 12..13. A time that does not decode or is not valid skips the
 						// rest of this record's handling.
-						Bin.Fs.Read(data, 2, be - 2);
+						Bin.Fs.Read(data, 2, recLen - 2);
 						//PPS//
 						if (!irig_data_convert(pack_bytes_to_word16(data[8], data[9]), pack_bytes_to_word16(data[10], data[11]), 
 							pack_bytes_to_word16(data[12], data[13]))) break;
 						//Date Time//
-						sIrig = cnt;
+						irigSlice = cnt;
 						try
 						{
 							Shrd.Irig.DtTm = new DateTime((int)Shrd.Irig.Year, Shrd.Irig.Month, Shrd.Irig.DayOfMonth,
@@ -1178,7 +1178,7 @@ namespace BinToComtrade
 							return false;
 						}							
 						//Remember Irig Source//
-						dtErr = Shrd.Irig.SourceGps;
+						irigGps = Shrd.Irig.SourceGps;
 						//Sync Indicator//
 						irigSync = true;
 
@@ -1187,9 +1187,9 @@ namespace BinToComtrade
 							+ " us. (" + Shrd.Irig.DtTm.ToString("yyyy-MM-dd HH:mm:ss") + "  Valid: " + (Shrd.Irig.DataValid ? "Yes" : "NO!") + 
 							" Source: " + (Shrd.Irig.SourceGps ? "GPS" : "CNT") + ")")) return true;
 						break;
-					case Bin.REC_ADE: wsl++; be = CmTrade.LEN_AI;
+					case Bin.REC_ADE: aiRecs++; recLen = CmTrade.LEN_AI;
 						//ADE//
-						Bin.Fs.Read(data, 2, be - 2);
+						Bin.Fs.Read(data, 2, recLen - 2);
 						CmTrade.Rg.Ai[0] = pack_bytes_to_word16(data[10], data[11]);
 						CmTrade.Rg.Ai[1] = pack_bytes_to_word16(data[12], data[13]);
 						CmTrade.Rg.Ai[2] = pack_bytes_to_word16(data[14], data[15]);
@@ -1197,31 +1197,31 @@ namespace BinToComtrade
 						CmTrade.Rg.Ai[4] = pack_bytes_to_word16(data[18], data[19]);
 						CmTrade.Rg.Ai[5] = pack_bytes_to_word16(data[20], data[21]);
 						CmTrade.Rg.Ai[6] = pack_bytes_to_word16(data[22], data[23]);
-						scL++;
+						aiSinceDi++;
 						break;
 					// The reported offset is the start of the unknown record within the file.
 					default:
-						ErrStr = "Record Type Unknown! Jump from Byte #" + (Bin.Rg.OscLenByte - records + Bin.HD_LEN).ToString() +
+						ErrStr = "Record Type Unknown! Jump from Byte #" + (Bin.Rg.OscLenByte - bytesLeft + Bin.HD_LEN).ToString() +
 							". Unknown Record: " + wrhex(wrd, 4); ErrCode = 9; return false;
 				}
-				// records falls by the length of each record read. A value below zero ends the
+				// bytesLeft falls by the length of each record read. A value below zero ends the
 				// loop without reading another header.
-				records -= be;
+				bytesLeft -= recLen;
 				//Send Buffer//
 				if (accread)
 				{
 					accread = false;
-					j++;
+					written++;
 					if (convert)
 					{
 						// Each binary data record holds a 4-byte sample number, then a 4-byte time
 						// field, then one 2-byte word per enabled analog channel, then one or two
 						// packed digital words. All fields are little-endian because the unpack
-						// calls put the high byte at the higher index. Example: j = 1 is written
+						// calls put the high byte at the higher index. Example: sample 1 is written
 						// as 01 00 00 00.
 						cx = 0;
 						//Num, Time//
-						unpack_bytes_to_word32((uint)j,
+						unpack_bytes_to_word32((uint)written,
 							ref CmTrade.Dt[3], ref CmTrade.Dt[2], ref CmTrade.Dt[1], ref CmTrade.Dt[0]);
 						// The time field is always zero. Sample timing comes only from the single
 						// 8000 Hz rate written to the configuration file.
@@ -1276,7 +1276,7 @@ namespace BinToComtrade
 				}
 
 				//Check Additional Header//
-				if (records == 0)
+				if (bytesLeft == 0)
 				{
 					// When a segment's byte count is used up, the file either ends here or
 					// continues with another 512-byte header. That header's first word must be
@@ -1310,7 +1310,7 @@ namespace BinToComtrade
 					//OSC Length//
 					Bin.Rg.OscLenByte = pack_bytes_to_word32(Bin.Dt[28], Bin.Dt[29], Bin.Dt[30], Bin.Dt[31]);
 					if (verb) if (!print_m("\n   ADD OSC Length (byte): " + Bin.Rg.OscLenByte.ToString())) return true;
-					records = (int)Bin.Rg.OscLenByte;
+					bytesLeft = (int)Bin.Rg.OscLenByte;
 				}
 			}
 
@@ -1319,18 +1319,18 @@ namespace BinToComtrade
 			{
 				// When the IRIG record came before the first DI slice, it is counted as slice 1 so
 				// that bef never becomes -1.
-				if (sIrig == 0) sIrig = 1;
-				bef = sIrig - 1;
-				sL = cnt - bef;
+				if (irigSlice == 0) irigSlice = 1;
+				bef = irigSlice - 1;
+				after = cnt - bef;
 				// With IRIG time present, the decoded IRIG date and time replace the header date
 				// as the base for the start time.
 				Shrd.Bin.DtTmBin = Shrd.Irig.DtTmBin;
 			}
 
-			CmTrade.RecNm.Total = (uint)cnt; CmTrade.RecNm.Before = (uint)bef; CmTrade.RecNm.After = (uint)sL;
+			CmTrade.RecNm.Total = (uint)cnt; CmTrade.RecNm.Before = (uint)bef; CmTrade.RecNm.After = (uint)after;
 			// One slice lasts 125 us, which matches the 8000 Hz rate written to the configuration
 			// file. For example, 800 slices give 100000 us.
-			CmTrade.OscInterval.Total = (uint)(cnt * 125); CmTrade.OscInterval.Before = (uint)(bef * 125); CmTrade.OscInterval.After = (uint)(sL * 125);
+			CmTrade.OscInterval.Total = (uint)(cnt * 125); CmTrade.OscInterval.Before = (uint)(bef * 125); CmTrade.OscInterval.After = (uint)(after * 125);
 			//Time//Detect time stamp
 			if (CmTrade.OscInterval.Before != 0)
 			{
@@ -1355,13 +1355,13 @@ namespace BinToComtrade
 				MessStr += "\n   Slices,Interval Total..........: " + wrdec(CmTrade.RecNm.Total, 32) + "," + wrdec(CmTrade.OscInterval.Total, 32) + " us.";
 				MessStr += "\n   Slices,Interval Before SYNC....: " + wrdec(CmTrade.RecNm.Before, 32) + "," + wrdec(CmTrade.OscInterval.Before, 32) + " us.";
 				MessStr += "\n   Slices,Interval After SYNC.....: " + wrdec(CmTrade.RecNm.After, 32) + "," + wrdec(CmTrade.OscInterval.After, 32) + " us.";
-				MessStr += "\n   Last SYNC Slice,Time...........: " + wrdec((uint)afte, 32) + "," + wrdec((uint)(afte * 125), 32) + " us.";
-				MessStr += "\n   Last GPS_SYNC Slice,Time.......: " + wrdec((uint)sIrig, 32) + "," + wrdec((uint)(sIrig * 125), 32) + " us.";
+				MessStr += "\n   Last SYNC Slice,Time...........: " + wrdec((uint)syncSlice, 32) + "," + wrdec((uint)(syncSlice * 125), 32) + " us.";
+				MessStr += "\n   Last GPS_SYNC Slice,Time.......: " + wrdec((uint)irigSlice, 32) + "," + wrdec((uint)(irigSlice * 125), 32) + " us.";
 				MessStr += "\n   IRIG SYNC Event Applied........: " + (irigSync ? "Yes." : "--");
 				MessStr += "\n   Osc Start Time (S.U)...........: " + Shrd.CmTrade.StartSec.ToString() + "." + Shrd.CmTrade.StartMksec.ToString();
 				MessStr += "\n   Actual Start Time..............: " + Bin.DtTm.ToString("yyyy-MM-dd HH:mm:ss") + "." + (Shrd.CmTrade.StartMksec / 1000).ToString();
-				MessStr += "\n   Actual Slices Written..........: " + j.ToString();
-				MessStr += "\n   AI,DIDO,IRIG Records Registered: " + wsl.ToString() + ", " + rfcd.ToString() + ", " + dOs.ToString();
+				MessStr += "\n   Actual Slices Written..........: " + written.ToString();
+				MessStr += "\n   AI,DIDO,IRIG Records Registered: " + aiRecs.ToString() + ", " + diRecs.ToString() + ", " + irigRecs.ToString();
 				if (!print_m(MessStr)) return true;
 			}
 
@@ -1374,7 +1374,7 @@ namespace BinToComtrade
 				if (Bin.Rg.Comment.Length > 64) Bin.Rg.Comment = Bin.Rg.Comment.Remove(64, Bin.Rg.Comment.Length - 64); 
 				Bin.Rg.Comment = Bin.Rg.Comment.Replace(',', ' ');
 				if (irigSync)
-				{ Bin.Rg.OscTypeTxt = "(v." + ProcVer.ToString() + "." + ProcRel.ToString() + " p:" + (dtErr ? "GPS" : "CNT") + ")."; }
+				{ Bin.Rg.OscTypeTxt = "(v." + ProcVer.ToString() + "." + ProcRel.ToString() + " p:" + (irigGps ? "GPS" : "CNT") + ")."; }
 				else
 				{ Bin.Rg.OscTypeTxt = "(v." + ProcVer.ToString() + "." + ProcRel.ToString() + " s:" + Bin.Rg.OscTypeTxt + ")."; }
 				if (Bin.Rg.OscTypeTxt.Length > 64) Bin.Rg.OscTypeTxt = Bin.Rg.OscTypeTxt.Remove(64, Bin.Rg.OscTypeTxt.Length - 64); 
@@ -1397,11 +1397,11 @@ namespace BinToComtrade
 						// Scale per code is the full value range over the code span. Example: max
 						// 100 and min -100 with 0x7FFF + 0x8000 = 65535 give 200/65535, written as
 						// 3.05180E-003.
-						mX = (Math.Abs(Bin.Rg.MaxFloatAi[i]) + Math.Abs(Bin.Rg.MinFloatAi[i])) / (Bin.Rg.AdcMax + Bin.Rg.AdcMin);
+						scale = (Math.Abs(Bin.Rg.MaxFloatAi[i]) + Math.Abs(Bin.Rg.MinFloatAi[i])) / (Bin.Rg.AdcMax + Bin.Rg.AdcMin);
 						// The code limits are written as signed 16-bit values, -32768 and 32767.
 						// CfTransA (CfTransU for V channels) is written as the primary ratio with
 						// secondary 1, and S marks secondary values.
-						MessStr = cc.ToString() + "," + Bin.Rg.AiName[i] + ",,," + (Bin.Rg.A[i] ? "A" : "V") + "," + wrrealE(mX, 5) +
+						MessStr = cc.ToString() + "," + Bin.Rg.AiName[i] + ",,," + (Bin.Rg.A[i] ? "A" : "V") + "," + wrrealE(scale, 5) +
 							"," + wrrealE(Bin.Rg.A[i] ? Bin.Rg.OffsetFloatA : Bin.Rg.OffsetFloatU, 5) + ",0.0," + ((Int16)Bin.Rg.AdcMin).ToString() + "," +
 							((Int16)Bin.Rg.AdcMax).ToString() + "," + (Bin.Rg.A[i] ? Bin.Rg.CfTransA : Bin.Rg.CfTransU).ToString() + ",1,S\r\n";
 						CmTrade.FsCfg.Write(MessStr);
