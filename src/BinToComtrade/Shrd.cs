@@ -172,7 +172,7 @@ namespace BinToComtrade
 		/// OSC Validation Indicator Process
 		/// </summary>
 		/******************************************************************/
-		public enum OstTypes { UNKNOWN = 0, GPS, STM, NONE };
+		public enum OscTypes { UNKNOWN = 0, GPS, STM, NONE };
 		/// <summary>
 		/// Bin to COMTRADE convert Process
 		/// </summary>
@@ -702,15 +702,15 @@ namespace BinToComtrade
 			Bin.Rg.TimeMinute = Bin.Dt[Bin.BT_TIME_M];
 			Bin.Rg.TimeSecond = Bin.Dt[Bin.BT_TIME_S];
 			Bin.Rg.OscType = Bin.Dt[Bin.BT_OSC_TYPE];
-			switch ((OstTypes)Bin.Rg.OscType)
+			switch ((OscTypes)Bin.Rg.OscType)
 			{
-				case OstTypes.GPS: Bin.Rg.OscTypeTxt = " Sync IRIG."; break;
-				case OstTypes.STM: Bin.Rg.OscTypeTxt = " Sync STM."; break;
-				case OstTypes.NONE: Bin.Rg.OscTypeTxt = " No Sync!"; break;
+				case OscTypes.GPS: Bin.Rg.OscTypeTxt = " Sync IRIG."; break;
+				case OscTypes.STM: Bin.Rg.OscTypeTxt = " Sync STM."; break;
+				case OscTypes.NONE: Bin.Rg.OscTypeTxt = " No Sync!"; break;
 				default:
 					if (verb) if (!print_m("\n...WARNING: OSC Type Unknown! Code: " + Bin.Rg.OscType.ToString() + ". 'No Sync' Type Applied.")) return true;
 						Bin.Rg.OscTypeTxt = " No Sync!";
-						Bin.Rg.OscType = (byte)OstTypes.NONE;
+						Bin.Rg.OscType = (byte)OscTypes.NONE;
 					break;
 			}
 			Bin.Rg.OscLenByte = pack_bytes_to_word32(data[Bin.BT_OSC_LEN], Bin.Dt[Bin.BT_OSC_LEN + 1], Bin.Dt[Bin.BT_OSC_LEN + 2], Bin.Dt[Bin.BT_OSC_LEN + 3]);
@@ -1012,7 +1012,7 @@ namespace BinToComtrade
 		{
 			uint dt;
 			System.DateTime calc;
-			Calendar cal_rue = CultureInfo.InvariantCulture.Calendar;
+			Calendar calendar = CultureInfo.InvariantCulture.Calendar;
 
 			Shrd.Irig.DataValid = false;
 			Shrd.Irig.SourceGps = false;
@@ -1047,10 +1047,10 @@ namespace BinToComtrade
 				try
 				{
 					calc = new System.DateTime((int)Shrd.Irig.Year, 1, 1, new System.Globalization.GregorianCalendar());
-					calc = cal_rue.AddDays(calc, (int)(Shrd.Irig.DayOfYear - 1));
-					Shrd.Irig.DayOfMonth = (byte)cal_rue.GetDayOfMonth(calc);
-					Shrd.Irig.Month = (byte)cal_rue.GetMonth(calc);
-					Shrd.Irig.DayOfWeek = (byte)cal_rue.GetDayOfWeek(calc);
+					calc = calendar.AddDays(calc, (int)(Shrd.Irig.DayOfYear - 1));
+					Shrd.Irig.DayOfMonth = (byte)calendar.GetDayOfMonth(calc);
+					Shrd.Irig.Month = (byte)calendar.GetMonth(calc);
+					Shrd.Irig.DayOfWeek = (byte)calendar.GetDayOfWeek(calc);
 				}
 				catch (Exception ex)
 				{
@@ -1343,7 +1343,7 @@ namespace BinToComtrade
 				CmTrade.StartMksec = (1000000 + CmTrade.StartMksec) % 1000000;
 			}
 			else
-				if (Shrd.Bin.Rg.OscType != (byte)OstTypes.NONE) //Don't rerecord datetime in non-sub data files!//
+				if (Shrd.Bin.Rg.OscType != (byte)OscTypes.NONE) //Don't rerecord datetime in non-sub data files!//
 				{ Shrd.Bin.DtTmBin = Shrd.Bin.DtTmBin + ((long)CmTrade.StartSec * 10000000); }
 			// The adjusted tick count becomes the start DateTime used for the first-sample
 			// timestamp in the configuration file.
